@@ -1,0 +1,14 @@
+using System.IO;
+
+namespace dalsavik.RestApi
+{
+    public static class GTSecurityUtil
+    {
+        private static readonly char[] InvalidFilenameChars = Path.GetInvalidFileNameChars();
+
+        public static bool HasBadCharacters(string name)
+        {
+            return name.IndexOfAny(InvalidFilenameChars) >= 0;
+        }
+    }
+}
