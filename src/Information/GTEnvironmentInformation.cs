@@ -82,12 +82,12 @@ public class GTEnvironmentInformation
         }
         else
         {
-            var cached = Path.Combine(path, "gts_filetree_structure.zip");
+            var cached = Path.Combine(path, "gardenor_filetree_structure.zip");
             try
             {
                 JObject j;
                 using (ZipArchive archive =
-                       ZipFile.Open(Path.Combine(path, "gts_filetree_structure.zip"), ZipArchiveMode.Read))
+                       ZipFile.Open(Path.Combine(path, "gardenor_filetree_structure.zip"), ZipArchiveMode.Read))
                 {
                     // Only the first zip entry is read. An empty archive makes First() throw,
                     // which the catch below logs.

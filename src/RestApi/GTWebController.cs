@@ -13,7 +13,7 @@ using System.Management;
 using System.Net;
 using System.Text;
 using System.Web.Http;
-using GTMain;
+using static dalsavik.GTMain;
 using Microsoft.Owin.Security;
 using Newtonsoft.Json;
 using System.Net.Http;
@@ -1090,7 +1090,7 @@ namespace dalsavik.RestApi
             {
                 string key = Path.GetFileName(infos.Key.TrimEnd(new[] { '\\' }));
 
-                if (string.Equals(key, "gts-service-latest", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(key, "gardenor-service-latest", StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }

@@ -3,6 +3,7 @@ namespace dalsavik.Sync
     using System;
     using System.Threading;
     using Config;
+    using global::Quartz;
     using Quartz = global::Quartz;
 
     /// <summary>

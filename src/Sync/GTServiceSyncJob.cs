@@ -71,7 +71,7 @@ namespace dalsavik.Sync
                 }
 
                 // The structure zip is removed at the start of each run.
-                var structure = Path.Combine(destinationFolder, "gts_caddepot_structure.zip");
+                var structure = Path.Combine(destinationFolder, "gardenor_caddepot_structure.zip");
                 if (File.Exists(structure))
                 {
                     GTFileUtil.Delete(structure);

@@ -242,6 +242,8 @@ namespace dalsavik.Sync {
                 Logger.Error("No valid license found on server {0}", GTMain.Globals.Config["service.lic.server"]);
                 Logger.Error("Synchronization disabled!");
                 info.SendStatusShutDownAsync().ConfigureAwait(false);
+                GTGlobals.Instance.EnvironmentAtSync.Remove(environment);
+                waitHandle.Signal();
                 return;
             }
 
@@ -401,7 +403,7 @@ namespace dalsavik.Sync {
                     if (currentFile.EndsWith("gardenor_filetree_structure.zip"))
                         return;
                     // Deleting these local helper files does not count as a depot change.
-                    if (!currentFile.EndsWith("gardenor_update.log") && !currentFile.EndsWith("restart.bat") && !currentFile.EndsWith("gardenor_service_update.exe"))
+                    if (!currentFile.EndsWith("gardenor_update.log") && !currentFile.EndsWith("restart.bat") && !currentFile.EndsWith(Update.GTUpdateManager.UpdateExe))
                         _depotChanged = true;
                     Logger.Info("Deleting file {0}", currentFile);
                     _syncWorker.Destination.FileDelete(currentFile);

@@ -6,10 +6,10 @@ using System.Linq;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using lanvivik;
-using dalsavik.Extensions;
 using dalsavik.FileListGenerator.SatelliteShares;
 using dalsavik.Information;
 using dalsavik.Sync.Worker;
+using dalsavik.Update;
 
 namespace dalsavik.Sync.Handler
 {
@@ -37,6 +37,8 @@ namespace dalsavik.Sync.Handler
         public override void CreateDirectory(string path)
         {
             Directory.CreateDirectory(path);
+            // The Everyone read grant is Windows-only.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
 
             var directoryInfo = Directory.GetAccessControl(path);
             var account = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
@@ -296,9 +298,9 @@ namespace dalsavik.Sync.Handler
         {
             if (key != null)
             {
-                if (destinationFile.EndsWith("gardenor_service.exe"))
+                if (destinationFile.EndsWith(GTMain.ExeFileName))
                 {
-                    destinationFile = destinationFile.Replace("gardenor_service.exe", "gardenor_service_update.exe");
+                    destinationFile = destinationFile.Replace(GTMain.ExeFileName, GTUpdateManager.UpdateExe);
                 }
 
                 File.SetCreationTime(destinationFile, key.LastAccessTime);
@@ -307,6 +309,8 @@ namespace dalsavik.Sync.Handler
                 File.SetLastWriteTime(destinationFile, key.LastWriteTimeUtc);
             }
 
+            // The Everyone read grant is Windows-only.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
             var info = new FileInfo(destinationFile);
             var account = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
 
@@ -331,9 +335,9 @@ namespace dalsavik.Sync.Handler
 
             reader.Close();
 
-            if (destination.EndsWith("gardenor_service.exe"))
+            if (destination.EndsWith(GTMain.ExeFileName))
             {
-                destination = destination.Replace("gardenor_service.exe", "gardenor_service_update.exe");
+                destination = destination.Replace(GTMain.ExeFileName, GTUpdateManager.UpdateExe);
             }
 
             File.Copy(tmpDestination, destination, true);

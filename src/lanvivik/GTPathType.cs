@@ -1,0 +1,6 @@
+namespace lanvivik {
+    public enum GTPathType {
+        File,
+        Folder
+    }
+}
