@@ -270,7 +270,7 @@ namespace dalsavik.Sync {
                 using (var syncLock = File.Create(syncEnvLockFile)) {
                     syncLock.Close();
                     sw.Start();
-                    DoSync(sourceFolder, environment.TrimEnd('\\'));
+                    DoSync(sourceFolder, environment.TrimEnd('\\', '/'));
                     _waitEvent.Signal();
                     // Blocks until every queued copy task has signalled.
                     _waitEvent.Wait();
@@ -339,7 +339,7 @@ namespace dalsavik.Sync {
         /// Assumes every FullName starts with rootPath, because the prefix is cut by length alone.
         /// </summary>
         private static IEnumerable<string> MakeFilesRelative(IEnumerable<GTFileInfo> directories, string rootPath) {
-            return directories.Select(fi => fi.FullName.Substring(rootPath.Length).TrimStart('\\')).ToList();
+            return directories.Select(fi => fi.FullName.Substring(rootPath.Length).TrimStart('\\', '/')).ToList();
         }
 
         private void SearchFilesToCopy(IEnumerable<GTFileInfo> sourceFiles, string sourceRoot, string destRootDir, string environment) {

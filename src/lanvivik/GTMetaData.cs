@@ -57,7 +57,7 @@ namespace lanvivik {
                 // The path is made relative by removing rootPath, so DirectoryName is relative to
                 // the parent of the watched folder. For example, with root C:\depot and file
                 // C:\depot\share\a.txt, DirectoryName is "share".
-                DirectoryName = Path.GetDirectoryName(this.FullName)?.Replace(rootPath, string.Empty).Trim('\\');
+                DirectoryName = Path.GetDirectoryName(this.FullName)?.Replace(rootPath, string.Empty).Trim('\\', '/');
                 LastAccessTime = fileInfo.LastAccessTime;
                 LastAccessTimeUtc = fileInfo.LastAccessTimeUtc;
                 LastWriteTime = fileInfo.LastWriteTime;
@@ -82,7 +82,7 @@ namespace lanvivik {
                 FullName = directoryInfo.FullName;
                 Name = directoryInfo.Name;
                 Type = GTPathType.Folder;
-                DirectoryName = this.FullName?.Replace(rootPath, string.Empty).Trim('\\');
+                DirectoryName = this.FullName?.Replace(rootPath, string.Empty).Trim('\\', '/');
                 LastAccessTime = directoryInfo.LastAccessTime;
                 LastAccessTimeUtc = directoryInfo.LastAccessTimeUtc;
                 LastWriteTime = directoryInfo.LastWriteTime;

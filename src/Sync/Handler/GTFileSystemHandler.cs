@@ -347,7 +347,7 @@ namespace dalsavik.Sync.Handler
         private static bool CheckSafeFolder(string folder)
         {
             return new DirectoryInfo(folder).Parent != null &&
-                   !folder.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.Windows)) &&
+                   !(Environment.GetFolderPath(Environment.SpecialFolder.Windows) is var windows && windows != "" && folder.StartsWith(windows)) &&
                    folder != Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) &&
                    folder != Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) &&
                    folder != Environment.GetFolderPath(Environment.SpecialFolder.Desktop) &&
