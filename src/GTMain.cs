@@ -258,7 +258,7 @@ namespace dalsavik
                 // An empty whitelist means every environment is shared.
                 if (share.WhiteList.Count > 0)
                 {
-                    toDelete.AddRange(envs.Except(share.WhiteList));
+                    toDelete.AddRange(envs.Except(share.WhiteList, StringComparer.OrdinalIgnoreCase));
                 }
 
                 foreach (var del in toDelete.Where(del =>

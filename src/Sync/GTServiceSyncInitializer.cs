@@ -52,7 +52,14 @@ namespace dalsavik.Sync
                     // Created only after scheduling, so Stop or Dispose called before this line
                     // finds it null, which throws.
                     _waitEvent = new ManualResetEvent(false);
-                    _waitEvent.WaitOne();
+                    try
+                    {
+                        _waitEvent.WaitOne();
+                    }
+                    catch (ThreadInterruptedException)
+                    {
+                        // Stop interrupts the thread after setting the event.
+                    }
                 }
             );
             _thread.Start();
