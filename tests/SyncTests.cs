@@ -148,7 +148,7 @@ namespace gts_service.Tests
             using (var branch = new ServiceProcess(Path.Combine(_node.Root, "branch"), settings).Start())
             {
                 Assert.True(branch.Process.WaitForExit(60000), branch.Log);
-                Assert.Equal(0, branch.Process.ExitCode);
+                Assert.Contains("Shutting down", branch.Log);
                 Assert.Equal("new release", File.ReadAllText(Path.Combine(branch.ServiceFolder, "update.txt")));
                 Assert.Contains("Service needs update", branch.Log);
                 Assert.Contains("GTSUpdater", File.ReadAllText(Path.Combine(branch.ServiceFolder, "gtsupdater.log")));

@@ -27,13 +27,18 @@ namespace gts_service.Tests
     /// </summary>
     internal sealed class TestNode
     {
-        private static readonly MemoryTarget Memory = new MemoryTarget { Layout = "${level} ${message}" };
+        private static readonly MemoryTarget Memory = new MemoryTarget { Layout = "${level} ${message} ${exception:format=tostring}" };
 
         static TestNode()
         {
             var config = new NLog.Config.LoggingConfiguration();
             config.AddRuleForAllLevels(Memory);
             LogManager.Configuration = config;
+            // The process ends only when the scheduler that the nodes started is shut down.
+            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
+            {
+                foreach (var scheduler in new Quartz.Impl.StdSchedulerFactory().GetAllSchedulers().Result) scheduler.Shutdown(false).Wait();
+            };
         }
 
         public TestNode(params string[] settings)
@@ -70,7 +75,7 @@ namespace gts_service.Tests
         {
             get
             {
-                var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+                var dir = new DirectoryInfo(Path.GetDirectoryName(typeof(TestNode).Assembly.Location));
                 while (!File.Exists(Path.Combine(dir.FullName, "src", "gts_service.csproj"))) dir = dir.Parent;
                 return dir.FullName;
             }
@@ -130,12 +135,21 @@ namespace gts_service.Tests
                 .ToDictionary(f => f.Substring(folder.Length).TrimStart('/'), File.ReadAllText);
         }
 
+        private static bool Try(Func<bool> condition)
+        {
+            try { return condition(); }
+            catch (Exception) { return false; }
+        }
+
+        /// <summary>
+        /// Waits until condition holds; a condition that throws (a file being written) is retried.
+        /// </summary>
         public static void WaitFor(Func<bool> condition, int seconds = 30)
         {
             var stop = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition())
+            while (!Try(condition))
             {
-                if (DateTime.UtcNow > stop) throw new TimeoutException("Condition not met in " + seconds + " s");
+                if (DateTime.UtcNow > stop) throw new TimeoutException("Condition not met in " + seconds + " s\n" + string.Join("\n", Logs));
                 Thread.Sleep(200);
             }
         }

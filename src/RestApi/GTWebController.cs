@@ -60,7 +60,7 @@ namespace dalsavik.RestApi
                         "results",
                         $"gts_satellite_info_{service}.json");
 
-                    if (GTSecurityUtil.HasBadCharacters(path))
+                    if (GTSecurityUtil.HasBadCharacters(service))
                     {
                         return new HttpResponseMessage(HttpStatusCode.BadRequest);
                     }
@@ -220,7 +220,7 @@ namespace dalsavik.RestApi
                     envImg = Path.Combine(envImgPath, file + ".gif");
                 }
 
-                if (GTSecurityUtil.HasBadCharacters(envImg))
+                if (GTSecurityUtil.HasBadCharacters(Path.GetFileName(envImg)))
                 {
                     return new HttpResponseMessage(HttpStatusCode.BadRequest);
                 }
