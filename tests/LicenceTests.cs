@@ -38,10 +38,11 @@ namespace gts_service.Tests
         }
 
         [Theory]
-        [InlineData("8123", true)]
-        [InlineData("port", false)]
-        public void FirewallRuleAtStart(string port, bool added)
+        [InlineData(true)]
+        [InlineData(false)]
+        public void FirewallRuleAtStart(bool added)
         {
+            var port = added ? TestNode.FreePort().ToString() : "port";
             using (var service = new ServiceProcess(new TestNode().Root, "service.type=main", "service.rest.port=" + port,
                        "service.add.firewall=1", "service.generateMd5=false").Start())
             {
@@ -51,7 +52,7 @@ namespace gts_service.Tests
                 var lines = File.ReadAllLines(netshLog);
                 Assert.StartsWith("netsh advfirewall firewall delete rule name=", lines[0]);
                 if (added) Assert.Contains("advfirewall firewall add rule", lines[1]);
-                if (added) Assert.Contains("localport=8123", lines[1]);
+                if (added) Assert.Contains($"localport={port} ", lines[1]);
                 else Assert.Contains("The REST port is not a number", service.Log);
             }
         }

@@ -7,15 +7,14 @@ namespace gts_service.Tests
 {
     public class StartTests
     {
-        private static string[] Settings(string type, int port, params string[] more)
+        private static string[] Settings(string type, int port)
         {
-            var node = new TestNode();
             return new[]
             {
                 "# test node", "service.type=" + type, "service.rest.port=" + port, "service.main.url=http://127.0.0.1:" + port,
-                "service.lic.server=27000@127.0.0.1", "service.sync.source=" + node.Caddepot, "service.sync.handler=file",
+                "service.lic.server=27000@127.0.0.1", "service.sync.source=" + Path.GetTempPath(), "service.sync.handler=file",
                 "service.generateMd5=false", "service.sync.interval=10"
-            }.Concat(more);
+            };
         }
 
         [Theory]
@@ -64,14 +63,6 @@ namespace gts_service.Tests
         {
             try { return client.GetStringAsync(url).Result; }
             catch (System.AggregateException) { return null; }
-        }
-    }
-
-    internal static class ArrayExtensions
-    {
-        public static string[] Concat(this string[] first, string[] second)
-        {
-            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(first, second));
         }
     }
 }

@@ -40,9 +40,9 @@ namespace dalsavik.RestApi.Worker
 
         public static HttpResponseMessage Hello(string name, string payload)
         {
-            var hello = Decode<GTSatelliteInformation>(payload);
             return Update(name, info =>
             {
+                var hello = Decode<GTSatelliteInformation>(payload);
                 info.Name = hello.Name ?? name;
                 info.Status = hello.Status;
                 info.Configuration = hello.Configuration;
