@@ -50,7 +50,7 @@ namespace NVelocity.App
         {
             var template = reader.ReadToEnd();
             var position = 0;
-            var nodes = Parse(template, ref position, out var stop);
+            var nodes = Parse(template, ref position, out var stop, out _);
             if (stop != null) throw new InvalidOperationException($"{logTag}: #{stop} without a block");
             Render(nodes, context, writer);
             return true;
@@ -66,12 +66,13 @@ namespace NVelocity.App
 
         private class If : Node { public List<(Ref Condition, bool Negate, List<Node> Body)> Branches = new List<(Ref, bool, List<Node>)>(); public List<Node> Else; }
 
-        /// <summary>Reads nodes up to #elseif, #else or #end, whose keyword is returned in stop.</summary>
-        private static List<Node> Parse(string t, ref int i, out string stop)
+        /// <summary>Reads nodes up to #elseif, #else or #end, whose keyword and argument are returned.</summary>
+        private static List<Node> Parse(string t, ref int i, out string stop, out string stopArgument)
         {
             var nodes = new List<Node>();
             var text = new System.Text.StringBuilder();
             stop = null;
+            stopArgument = null;
             while (i < t.Length)
             {
                 Match m;
@@ -100,7 +101,7 @@ namespace NVelocity.App
                         case "foreach":
                             var loop = Loop.Match(argument);
                             if (!loop.Success) throw new InvalidOperationException("Bad #foreach(" + argument + ")");
-                            var body = Parse(t, ref i, out var end);
+                            var body = Parse(t, ref i, out var end, out _);
                             if (end != "end") throw new InvalidOperationException("#foreach without #end");
                             nodes.Add(new ForEach { Variable = loop.Groups[1].Value, List = ParseRef(loop.Groups[2].Value), Body = body });
                             break;
@@ -109,13 +110,13 @@ namespace NVelocity.App
                             var condition = argument;
                             while (true)
                             {
-                                var branch = Parse(t, ref i, out var next);
+                                var branch = Parse(t, ref i, out var next, out var nextArgument);
                                 var negate = condition.StartsWith("!");
                                 node.Branches.Add((ParseRef(condition.TrimStart('!').Trim()), negate, branch));
-                                if (next == "elseif") { condition = LastArgument; continue; }
+                                if (next == "elseif") { condition = nextArgument; continue; }
                                 if (next == "else")
                                 {
-                                    node.Else = Parse(t, ref i, out next);
+                                    node.Else = Parse(t, ref i, out next, out _);
                                 }
 
                                 if (next != "end") throw new InvalidOperationException("#if without #end");
@@ -125,7 +126,7 @@ namespace NVelocity.App
                             nodes.Add(node);
                             break;
                         default:
-                            LastArgument = argument;
+                            stopArgument = argument;
                             stop = keyword;
                             return nodes;
                     }
@@ -139,8 +140,6 @@ namespace NVelocity.App
             Flush(nodes, text);
             return nodes;
         }
-
-        [ThreadStatic] private static string LastArgument;
 
         private static void Flush(List<Node> nodes, System.Text.StringBuilder text)
         {
