@@ -31,6 +31,7 @@ namespace dalsavik {
             _fileSystemWatcher.Created += OnChanged;
             _fileSystemWatcher.Deleted += OnChanged;
             _fileSystemWatcher.Renamed += OnRenamed;
+            _fileSystemWatcher.Error += OnError;
             _fileSystemWatcher.EnableRaisingEvents = true;
         }
 
@@ -74,9 +75,23 @@ namespace dalsavik {
         }
 
         private void OnRenamed(object sender, RenamedEventArgs e) {
-            if (_isService ? ExcludedService(e) : Excluded(e)) return;
+            if (_isService ? ExcludedService(e) : Excluded(e)) {
+                // Renamed to an excluded name: the old entry goes as if deleted.
+                var old = new FileSystemEventArgs(WatcherChangeTypes.Deleted, _fileSystemWatcher.Path, e.OldName);
+                if (!(_isService ? ExcludedService(old) : Excluded(old))) _workerQueue.Enqueue(new GTFileEvent(old));
+                return;
+            }
 
             _workerQueue.Enqueue(new GTFileEvent(e));
+        }
+
+        /// <summary>
+        /// Events were lost (the buffer overflowed or the folder went away): the listing is built
+        /// anew from the disk.
+        /// </summary>
+        private void OnError(object sender, ErrorEventArgs e) {
+            Logger.Error(e.GetException());
+            _workerQueue.Enqueue(new GTFileEvent(new FileSystemEventArgs(WatcherChangeTypes.Created, _fileSystemWatcher.Path, string.Empty)));
         }
 
     }

@@ -17,7 +17,7 @@ namespace dalsavik {
     public class GTFileWorkerQueue : IDisposable {
         public static int DefaultDelay { get; set; } = 10;
 
-        public static Dictionary<string, GTSatelliteShareQueue> SatQueue { get; } = new Dictionary<string, GTSatelliteShareQueue>();
+        public static ConcurrentDictionary<string, GTSatelliteShareQueue> SatQueue { get; } = new ConcurrentDictionary<string, GTSatelliteShareQueue>();
 
         private readonly ConcurrentQueue<GTFileEvent> _fileEventQueue = new ConcurrentQueue<GTFileEvent>();
 
@@ -54,9 +54,9 @@ namespace dalsavik {
             Logger.Info("Starting Queue {0}", rootDir);
             _dirObjs = new GTMetaData(_rootDir, GTPathType.Folder, _caddepotPath, _hash);
             WriteJson();
-            // ConfigureAwait does not wait here. The share queues are started in the background
-            // and are not awaited.
-            if (_rootDir.Contains(GTMain.Globals.CaddepotFolder)) StartSatelliteSharesAsync(rootDir).ConfigureAwait(false);
+            // The share queues are started in the background and are not awaited; a failure is
+            // logged.
+            if (_rootDir.Contains(GTMain.Globals.CaddepotFolder)) StartSatelliteSharesAsync(rootDir).ContinueWith(t => Logger.Error(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
             _workerThread = new Thread(WaitForEvent);
             _workerThread.Start();
         }
@@ -68,7 +68,7 @@ namespace dalsavik {
 
         protected virtual void Dispose(bool disposing) {
             try { StopThread(); } catch { }
-            _signalEvent.Dispose();
+            _signalEvent?.Dispose();
         }
 
         public void Enqueue(GTFileEvent fileEvent) {
@@ -139,12 +139,10 @@ namespace dalsavik {
 
         private void DoWork() {
             // The countdown is one second per tick; Enqueue may reset it to DefaultDelay at any
-            // time.
-            while (_delay > 0) { Thread.Sleep(1000); Interlocked.Decrement(ref _delay); }
-
-            // This alternates with WaitForEvent through recursion, not a loop.
-            if (Dequeue()) WaitForEvent();
-            else DoWork();
+            // time. It counts down again until Dequeue has written the listing; WaitForEvent then
+            // waits for the next round.
+            do { while (_delay > 0) { Thread.Sleep(1000); Interlocked.Decrement(ref _delay); } }
+            while (!Dequeue());
         }
 
         private void OnChanged(GTFileEvent e) {
@@ -283,7 +281,9 @@ namespace dalsavik {
         private async Task StartSatelliteSharesAsync(string rootDir) {
             await Task.Run(() => {
                 // An empty whitelist accepts every folder. A share already in SatQueue is not
-                // added again, because SatQueue is shared by all watched roots.
+                // added again, because SatQueue is shared by all watched roots; the lock keeps the
+                // roots that start at once from each adding one.
+                lock (SatQueue)
                 foreach (var share in GTMain.Globals.SatelliteShares.Where(share => share.WhiteList.Count == 0 || share.WhiteList.Contains(Path.GetFileName(_rootDir).ToLower()))
                                                                                                .Where(share => !SatQueue.ContainsKey(share.ShareName))) {
                     Logger.Debug("UNC: {0}, _rootDir: {1}, Handler: {2}, dirObjs.Name: {3}", share.UncPath, _rootDir, share.Handler, _dirObjs.Name);
@@ -293,21 +293,21 @@ namespace dalsavik {
         }
 
         private void WaitForEvent() {
-            if (_isInterrupted) {
-                Logger.Info("Queue is interrupted.");
-                return;
+            while (!_isInterrupted) {
+                // A new event is made for each wait, so a Set left over from an earlier round does
+                // not wake the worker early; an event queued since Dequeue's loop ended sets it.
+                _signalEvent?.Dispose();
+                _signalEvent = new ManualResetEvent(!_fileEventQueue.IsEmpty);
+                _signalEvent.WaitOne(-1);
+                if (_isInterrupted) return;
+                DoWork();
             }
 
-            // A new event is made for each wait, so a Set left over from an earlier round does not
-            // wake the worker early.
-            _signalEvent?.Dispose();
-            _signalEvent = new ManualResetEvent(false);
-            _signalEvent.WaitOne(-1);
-            if (_isInterrupted) return;
-            DoWork();
+            Logger.Info("Queue is interrupted.");
         }
 
         private void WriteJson() {
+            string tempdir = null;
             try {
                 string jsonFileName = Path.Combine(_rootDir, "gardenor_filetree_structure.json");
                 if (File.Exists(jsonFileName)) GTFileUtil.Delete(jsonFileName);
@@ -317,7 +317,7 @@ namespace dalsavik {
 
                 string zipFileName = Path.Combine(_rootDir, "gardenor_filetree_structure.zip");
                 if (File.Exists(zipFileName)) GTFileUtil.Delete(zipFileName);
-                string tempdir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+                tempdir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
                 Directory.CreateDirectory(tempdir);
                 File.Copy(Path.Combine(_rootDir, "gardenor_filetree_structure.json"), Path.Combine(tempdir, "gardenor_filetree_structure.json"));
                 if (File.Exists(zipFileName)) File.Delete(zipFileName);
@@ -325,7 +325,10 @@ namespace dalsavik {
                 Directory.Delete(tempdir, true);
                 GTFileUtil.Delete(Path.Combine(_rootDir, "gardenor_filetree_structure.json"));
                 Logger.Info("Created JSON Written Zip File {0}", zipFileName);
-            } catch (Exception x) { Logger.Error("Writing Json or Creating Zip: RootDir: {0} ", _rootDir); Logger.Error(x); }
+            } catch (Exception x) {
+                Logger.Error("Writing Json or Creating Zip: RootDir: {0} ", _rootDir); Logger.Error(x);
+                try { if (tempdir != null && Directory.Exists(tempdir)) Directory.Delete(tempdir, true); } catch { }
+            }
 
             //force Garbage Collection due to memory issues
             GC.Collect();

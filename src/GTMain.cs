@@ -12,6 +12,7 @@ namespace dalsavik
     using Sync.Handler;
     using Sync.Worker;
     using System;
+    using System.Collections.Generic;
     using System.Diagnostics;
     using System.IO;
     using System.Linq;
@@ -187,6 +188,9 @@ namespace dalsavik
                 }
             };
             deleter.Start();
+            // The delete ends before the add starts, so it cannot remove the new rule.
+            deleter.WaitForExit();
+            deleter.Dispose();
 
             // The delete already ran, so a non-numeric port leaves no rule at all.
             if (!int.TryParse(GTGlobals.Instance.Config["service.rest.port"], out var restPort))
@@ -214,8 +218,8 @@ namespace dalsavik
                     UseShellExecute = false
                 }
             };
-            // Neither netsh process is awaited, so the add may run before the delete has finished.
             creater.Start();
+            creater.Dispose();
         }
         /// <summary>
         /// Returns true when the share folder exists or could be created; a creation failure is
@@ -250,10 +254,12 @@ namespace dalsavik
         /// </summary>
         private async Task DeleteFalseSharesAsync(GTSatelliteShare share)
         {
+            // The worker of this share, before the next share file replaces _shareWorker.
+            var shareWorker = _shareWorker;
             await Task.Run(() =>
             {
                 var envs = new DirectoryInfo(Globals.CaddepotFolder).GetDirectories().Select(x => x.Name).ToList();
-                var toDelete = _shareWorker.Destination.GetShareEnvs(share.UncPath).Except(envs).ToList();
+                var toDelete = shareWorker.Destination.GetShareEnvs(share.UncPath).Except(envs).ToList();
 
                 // An empty whitelist means every environment is shared.
                 if (share.WhiteList.Count > 0)
@@ -262,9 +268,9 @@ namespace dalsavik
                 }
 
                 foreach (var del in toDelete.Where(del =>
-                    _shareWorker.Destination.DirExists(_shareWorker.Destination.Combine(share.UncPath, del))))
+                    shareWorker.Destination.DirExists(shareWorker.Destination.Combine(share.UncPath, del))))
                 {
-                    _shareWorker.Destination.DeleteFolder(_shareWorker.Destination.Combine(share.UncPath, del), true);
+                    shareWorker.Destination.DeleteFolder(shareWorker.Destination.Combine(share.UncPath, del), true);
                 }
             });
         }
@@ -279,8 +285,8 @@ namespace dalsavik
         {
             await Task.Run(() =>
             {
-                _satInfo = _satInfo.GetSatelliteInfo(shareHandler, share);
-                _satInfo.SendStatusAsync(_satInfo, Globals.Config, "hello").ConfigureAwait(false);
+                var satInfo = _satInfo.GetSatelliteInfo(shareHandler, share);
+                satInfo.SendStatusAsync(satInfo, Globals.Config, "hello").ConfigureAwait(false);
             });
         }
 
@@ -350,6 +356,7 @@ namespace dalsavik
         /// </summary>
         private void ReadSatelliteShares()
         {
+            var shareHandlers = new Dictionary<GTSatelliteShare, IGTSyncHandler>();
             foreach (var shareCfg in new DirectoryInfo("conf").GetFiles().Where(shareCfg =>
                 shareCfg.Name.StartsWith("gt_service_share_") && !shareCfg.Name.Equals("gt_service_share.cfg",
                     StringComparison
@@ -358,8 +365,8 @@ namespace dalsavik
                 Globals.LicenseManager.CheckOutLicense();
 
                 var share = new GTSatelliteShare(shareCfg.FullName);
-                // _shareWorker is overwritten per file, so after the loop it holds the worker of
-                // the last share file read.
+                // _shareWorker is overwritten per file; the share's own handler is kept in
+                // shareHandlers.
                 if (share.Handler.ToLower() == "file")
                 {
                     _shareWorker = new GTSyncWorker<GTFileSystemHandler, GTFileSystemHandler>();
@@ -374,6 +381,7 @@ namespace dalsavik
                     if (CheckUncPath(share.UncPath))
                     {
                         Globals.SatelliteShares.Add(share);
+                        shareHandlers[share] = _shareWorker.Destination;
                         // Not awaited; cleanup runs in the background while start-up continues.
                         DeleteFalseSharesAsync(share).ConfigureAwait(false);
                     }
@@ -395,8 +403,8 @@ namespace dalsavik
             {
                 Logger.Info("Found satellite share {0}, path: {1}, handled via {2}", sat.ShareName, sat.UncPath,
                     sat.Handler);
-                // Uses the last created worker's destination for every share.
-                GetSatelliteInfoAsync(_shareWorker.Destination, sat).ConfigureAwait(false);
+                // Each share's info is read with the destination handler of its own worker.
+                GetSatelliteInfoAsync(shareHandlers[sat], sat).ConfigureAwait(false);
 
                 // Shares with no whitelist share all environments, so nothing more is logged for
                 // them.

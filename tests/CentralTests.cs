@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
 using dalsavik;
 using dalsavik.FileListGenerator.SatelliteShares;
@@ -55,13 +56,18 @@ namespace gts_service.Tests
 
                 File.AppendAllText(Path.Combine(env, "a.txt"), " and more");
                 TestNode.WaitFor(() => files().TryGetValue("a.txt", out var size) && size == 14);
-                // The queue takes the next event once it waits again after writing the listing.
-                System.Threading.Thread.Sleep(1500);
                 File.Move(Path.Combine(env, "sub", "b.txt"), Path.Combine(env, "sub", "renamed.txt"));
                 TestNode.WaitFor(() => files().ContainsKey("renamed.txt") && !files().ContainsKey("b.txt"));
-                System.Threading.Thread.Sleep(1500);
                 File.Delete(Path.Combine(env, "gone.txt"));
                 TestNode.WaitFor(() => !files().ContainsKey("gone.txt"));
+
+                // Events the watcher lost: its error makes the listing anew from the disk.
+                var watcher = (FileSystemWatcher)typeof(GTFileEventHandler).GetField("_fileSystemWatcher", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(handler);
+                watcher.EnableRaisingEvents = false;
+                File.WriteAllText(Path.Combine(env, "unseen.txt"), "unseen");
+                typeof(FileSystemWatcher).GetMethod("OnError", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(watcher, new object[] { new ErrorEventArgs(new InternalBufferOverflowException()) });
+                TestNode.WaitFor(() => files().ContainsKey("unseen.txt"));
             }
             finally
             {
@@ -137,7 +143,7 @@ namespace gts_service.Tests
             finally
             {
                 queue.StopThread();
-                GTFileWorkerQueue.SatQueue.Remove("s2");
+                GTFileWorkerQueue.SatQueue.TryRemove("s2", out _);
             }
         }
     }

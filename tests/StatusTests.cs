@@ -59,6 +59,10 @@ namespace gts_service.Tests
             new GTShutDownInformation { ErrorMessage = "Stopping", ShutDownTime = "12/14/2026 10:00:00" }.SendStatusShutDownAsync().Wait();
             Assert.Equal("Stopped 12/14/2026 10:00:00: Stopping", Results(name).Status);
             Assert.True(Results(name).EnvInfo.ContainsKey(env));
+
+            GTEnvironmentDeleteInformation.DeletedEnvironments.Add(env);
+            new GTEnvironmentDeleteInformation().SendStatusEnvDeleteAsync().Wait();
+            Assert.False(Results(name).EnvInfo.ContainsKey(env));
         }
 
         [Fact]

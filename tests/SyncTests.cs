@@ -4,9 +4,11 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Threading;
 using dalsavik;
 using dalsavik.Information;
+using dalsavik.Quartz;
 using dalsavik.RestApi;
 using dalsavik.Sync;
 using dalsavik.Sync.Handler;
@@ -96,15 +98,19 @@ namespace gts_service.Tests
         {
             var source = CentralEnv();
             var port = TestNode.FreePort();
-            using (var server = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"-m pyftpdlib -i 127.0.0.1 -p {port} -d {CentralCaddepot} -u tester -P secret") { UseShellExecute = false, RedirectStandardError = true }))
+            using (var server = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"-m pyftpdlib -i 127.0.0.1 -p {port} -d {CentralCaddepot} -u tester -P secret -w") { UseShellExecute = false, RedirectStandardError = true }))
             {
                 try
                 {
                     server.ErrorDataReceived += (s, e) => { };
                     server.BeginErrorReadLine();
                     TestNode.WaitFor(() => { try { using (new System.Net.Sockets.TcpClient("127.0.0.1", port)) return true; } catch { return false; } });
-                    var destination = Sync(new GTSyncWorker<GTFtpHandler, GTFileSystemHandler>(), $"ftp://127.0.0.1:{port}/envA");
+                    var worker = new GTSyncWorker<GTFtpHandler, GTFileSystemHandler>();
+                    var destination = Sync(worker, $"ftp://127.0.0.1:{port}/envA");
                     AssertSameTree(source, destination);
+
+                    worker.Source.DeleteFolder($"ftp://127.0.0.1:{port}/envA/sub", true);
+                    Assert.False(Directory.Exists(Path.Combine(source, "sub")));
                 }
                 finally
                 {
@@ -152,6 +158,23 @@ namespace gts_service.Tests
                 Assert.Equal("new release", File.ReadAllText(Path.Combine(branch.ServiceFolder, "update.txt")));
                 Assert.Contains("Service needs update", branch.Log);
                 Assert.Contains("GTSUpdater", File.ReadAllText(Path.Combine(branch.ServiceFolder, "gtsupdater.log")));
+            }
+        }
+
+        [Fact]
+        public void SyncThreadEndsWhenDisposedWhileItWaits()
+        {
+            new TestNode("service.sync.interval=1");
+            var schedulerLock = typeof(GTQuartzScheduler).GetField("Lock", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            GTServiceSyncInitializer initializer;
+            Thread thread;
+            lock (schedulerLock)
+            {
+                initializer = new GTServiceSyncInitializer();
+                thread = (Thread)typeof(GTServiceSyncInitializer).GetField("_thread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(initializer);
+                TestNode.WaitFor(() => thread.ThreadState == System.Threading.ThreadState.WaitSleepJoin);
+                initializer.Dispose();
+                Assert.True(thread.Join(10000));
             }
         }
 

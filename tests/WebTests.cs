@@ -35,7 +35,7 @@ namespace gts_service.Tests
             _node = new TestNode("service.type=main", "service.main.url=http://127.0.0.1:" + _port,
                 "service.admin.password=" + dalsavik.Config.GTServiceConfig.GenerateHash("secret"));
             var env = Path.Combine(_node.Caddepot, "enva");
-            TestNode.WriteFiles(env, DateTime.UtcNow, "apps/app1/x.txt", "x", "userdata/u1/y.txt", "y", "data/d1/z.txt", "z",
+            TestNode.WriteFiles(env, DateTime.UtcNow, "apps/app1/x.txt", "x", "userdata/u1/y.txt", "y", "data/d1/set1/z.txt", "z",
                 "configuration/standard/a.bat", "a", "_Images/enva.png", "custom logo");
             TestNode.WriteListing(env);
             ServiceProcess.CopyFolder(Path.Combine(TestNode.RepoFolder, "build", "Ui"), Path.Combine(_node.ServiceFolder, "Ui"));
@@ -71,9 +71,9 @@ namespace gts_service.Tests
         public void RoutesNeedTheAdmin()
         {
             foreach (var credentials in new[] { null, "admin:wrong", "someone:secret" })
-            foreach (var path in new[] { "ui/index", "cmd/status" })
+            foreach (var path in new[] { $"{_port}/ui/index", $"{_port}/cmd/status", $"{_satellitePort}/command/syncNow", $"{_satellitePort}/command/stop", $"{_satellitePort}/command/restart" })
             {
-                var answer = Client(credentials).GetAsync($"http://127.0.0.1:{_port}/{path}").Result;
+                var answer = Client(credentials).GetAsync($"http://127.0.0.1:{path}").Result;
                 Assert.Equal(HttpStatusCode.Unauthorized, answer.StatusCode);
                 Assert.Equal("Basic realm=\"SecureApi\"", answer.Headers.WwwAuthenticate.ToString());
             }
@@ -98,7 +98,7 @@ namespace gts_service.Tests
             Assert.Contains("<td>5</td>", depot);
 
             var env = Page($"ui/environment/{Machine}/enva");
-            foreach (var shown in new[] { "<strong>app1</strong>", "<li>u1</li>", "<strong>d1</strong>", "<strong>standard</strong>", ".bat: 1", "id=\"bt5\"" })
+            foreach (var shown in new[] { "<strong>app1</strong>", "<li>u1</li>", "<strong>d1</strong>", ">set1</p>", "<strong>standard</strong>", ".bat: 1", "id=\"bt5\"" })
                 Assert.Contains(shown, env);
 
             var branch = Page("ui/environment/branch1");

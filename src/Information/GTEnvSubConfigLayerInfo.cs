@@ -104,10 +104,9 @@ public class GTEnvSubConfigLayerInfo
             LayerSubFolderUi.Add(layerName, new Dictionary<string, string>());
         }
 
-        // The key is the second '_' part of the name, so a name with no underscore throws
-        // IndexOutOfRange. That exception is caught in FileCount and stops the scan of the
-        // remaining files in the folder.
+        // The key is the second '_' part of the name; a name with no underscore has none.
         var arg = fileName.Split('_');
+        if (arg.Length < 2) return;
 
         // Evaluate UI Flavour for Template File
         if (LayerSubFolderUi[layerName].ContainsKey(arg[1]))

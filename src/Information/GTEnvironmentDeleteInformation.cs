@@ -18,9 +18,9 @@ public class GTEnvironmentDeleteInformation
     private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
     /// <summary>
-    /// Each read returns a new empty list, so items added through this property are never kept.
+    /// The deleted environments that SendStatusEnvDeleteAsync reports.
     /// </summary>
-    public static List<string> DeletedEnvironments => new();
+    public static List<string> DeletedEnvironments { get; } = new();
 
     /// <summary>
     /// Any failure, including network errors, is logged and swallowed, so callers never see an
@@ -31,13 +31,11 @@ public class GTEnvironmentDeleteInformation
         try
         {
             using var client = new HttpClient();
-            // The serialized object is this instance, which has no instance properties. The static
-            // list is not written by Json.NET.
-            var payloadJson = JsonConvert.SerializeObject(this);
+            var payloadJson = JsonConvert.SerializeObject(DeletedEnvironments);
             var none = JsonConvert.SerializeObject(null);
-            // The JSON is sent Base64-encoded in the query string. Standard Base64 can contain
-            // '+', '/' and '=', which are not URL-escaped here.
-            string payload = System.Convert.ToBase64String(Encoding.UTF8.GetBytes(payloadJson));
+            // The JSON is sent Base64-encoded in the query string, URL-escaped for its '+', '/'
+            // and '='.
+            string payload = Uri.EscapeDataString(System.Convert.ToBase64String(Encoding.UTF8.GetBytes(payloadJson)));
 
             // The payload travels in a GET query string, so very large payloads can exceed URL
             // length limits on the server or proxies.

@@ -75,7 +75,7 @@ public class GTEnvironmentDetailInformation
             // data-folder maps.
             var payloadJson = JsonConvert.SerializeObject(this);
             var none = JsonConvert.SerializeObject(null);
-            string payload = System.Convert.ToBase64String(Encoding.UTF8.GetBytes(payloadJson));
+            string payload = Uri.EscapeDataString(System.Convert.ToBase64String(Encoding.UTF8.GetBytes(payloadJson)));
 
             var url = GTServiceConfig.BaseUrl + "/status/syncdetail/?name=" + GTServiceConfig.ComputerName +
                       "&payload=" + payload;

@@ -91,7 +91,8 @@ public class GTEnvironmentInformation
                 {
                     // Only the first zip entry is read. An empty archive makes First() throw,
                     // which the catch below logs.
-                    var zippedJson = new StreamReader(archive.Entries.First().Open()).ReadToEnd();
+                    string zippedJson;
+                    using (var reader = new StreamReader(archive.Entries.First().Open())) zippedJson = reader.ReadToEnd();
                     root = JsonConvert.DeserializeObject<GTMetaData>(zippedJson);
                     j = JObject.Parse(zippedJson);
                 }

@@ -53,8 +53,6 @@ public class GTFolderBasics
     /// <returns></returns>
     private static List<string> GetSubFolders(DirectoryInfo d)
     {
-        // DirectoryInfo.ToString returns the path as it was given, which for entries from
-        // GetDirectories is the subdirectory name.
-        return d.GetDirectories().Select(name => name.ToString()).ToList();
+        return d.GetDirectories().Select(name => name.Name).ToList();
     }
 }

@@ -20,7 +20,7 @@ internal static class GTStatusSender
         try
         {
             using var client = new HttpClient();
-            var base64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(payload)));
+            var base64 = Uri.EscapeDataString(Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(payload))));
             using var response = await client.GetAsync(baseUrl + "/status/" + status + "/?name=" + name + "&payload=" + base64);
             await response.Content.ReadAsStringAsync();
         }

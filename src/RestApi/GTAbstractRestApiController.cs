@@ -27,7 +27,8 @@ namespace dalsavik.RestApi
 
             try
             {
-                webApp.Dispose();
+                // Before the thread has started the web app, the interrupt lets the thread stop it.
+                webApp?.Dispose();
                 RestApiThread.Interrupt();
                 RestApiThread.Join(50);
             }

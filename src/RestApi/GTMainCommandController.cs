@@ -27,8 +27,15 @@ namespace dalsavik.RestApi
             try
             {
                 var uri = Encoding.Default.GetString(Convert.FromBase64String(url)) + "/command/restart";
-                var client = new HttpClient();
-                var result = client.GetAsync(uri).Result.Content.ReadAsStringAsync().Result;
+                using (var client = new HttpClient())
+                {
+                    // The branch node takes the admin's credentials of this request.
+                    client.DefaultRequestHeaders.Authorization = Request.Headers.Authorization;
+                    using (var response = client.GetAsync(uri).Result)
+                    {
+                        var result = response.Content.ReadAsStringAsync().Result;
+                    }
+                }
                 return new HttpResponseMessage(HttpStatusCode.OK);
             }
             catch (Exception)
@@ -52,14 +59,16 @@ namespace dalsavik.RestApi
                 }
 
                 var param = " \\\\" + serviceName + " start " + "\"GENIUS TOOLS " + "Starter Service\"";
-                Process.Start(new ProcessStartInfo
+                using (Process.Start(new ProcessStartInfo
                 {
                     FileName = Path.Combine(Environment.SystemDirectory, "sc.exe"),
                     Arguments = param,
                     WorkingDirectory = Environment.CurrentDirectory,
                     CreateNoWindow = true,
                     UseShellExecute = false
-                });
+                }))
+                {
+                }
 
                 return new HttpResponseMessage(HttpStatusCode.OK);
             }
@@ -76,8 +85,15 @@ namespace dalsavik.RestApi
             try
             {
                 var uri = Encoding.Default.GetString(Convert.FromBase64String(url)) + "/command/stop";
-                var client = new HttpClient();
-                var result = client.GetAsync(uri).Result.Content.ReadAsStringAsync().Result;
+                using (var client = new HttpClient())
+                {
+                    // The branch node takes the admin's credentials of this request.
+                    client.DefaultRequestHeaders.Authorization = Request.Headers.Authorization;
+                    using (var response = client.GetAsync(uri).Result)
+                    {
+                        var result = response.Content.ReadAsStringAsync().Result;
+                    }
+                }
                 return new HttpResponseMessage(HttpStatusCode.OK);
             }
             catch (Exception)
@@ -93,8 +109,15 @@ namespace dalsavik.RestApi
             try
             {
                 var uri = Encoding.Default.GetString(Convert.FromBase64String(url)) + "/command/syncNow";
-                var client = new HttpClient();
-                var result = client.GetAsync(uri).Result.Content.ReadAsStringAsync().Result;
+                using (var client = new HttpClient())
+                {
+                    // The branch node takes the admin's credentials of this request.
+                    client.DefaultRequestHeaders.Authorization = Request.Headers.Authorization;
+                    using (var response = client.GetAsync(uri).Result)
+                    {
+                        var result = response.Content.ReadAsStringAsync().Result;
+                    }
+                }
                 return new HttpResponseMessage(HttpStatusCode.OK);
             }
             catch (Exception)

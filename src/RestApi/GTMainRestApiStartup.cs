@@ -50,7 +50,7 @@ namespace dalsavik.RestApi
             appBuilder.UseWebApi(httpConfiguration);
         }
 
-        private async Task<IEnumerable<Claim>> Authenticate(string username, string password)
+        internal static async Task<IEnumerable<Claim>> Authenticate(string username, string password)
         {
             var hashedPwd = GTServiceConfig.GenerateHash(password);
 

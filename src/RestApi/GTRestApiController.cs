@@ -21,7 +21,7 @@ namespace dalsavik.RestApi
                 }
                 catch (ThreadInterruptedException)
                 {
-
+                    webApp?.Dispose();
                 }
                 catch (System.Exception ex)
                 {

@@ -18,20 +18,22 @@ namespace dalsavik.RestApi
 
         [HttpGet]
         [Route("restart")]
+        [Authorize]
         public Int32 Restart()
         {
-            SendErrorInfoAsync().ConfigureAwait(true);
+            SendErrorInfoAsync().Wait();
             GTUpdateManager.RestartThread();
             return 1;
         }
 
         [HttpGet]
         [Route("stop")]
+        [Authorize]
         public Int32 Stop()
         {
-            Task.Run(() =>
+            Task.Run(async () =>
             {
-                SendErrorInfoAsync().ConfigureAwait(true);
+                await SendErrorInfoAsync();
                 GTMain.Globals.DoStop(0);
             });
             return 1;
@@ -39,6 +41,7 @@ namespace dalsavik.RestApi
 
         [HttpGet]
         [Route("syncNow")]
+        [Authorize]
         public Int32 SyncNow()
         {
             Quartz.GTQuartzScheduler.GetInstance().TriggerJobGroupAsync(Quartz.GTQuartzScheduler.JobGroup, null).ConfigureAwait(false);

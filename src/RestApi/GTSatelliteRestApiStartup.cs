@@ -3,6 +3,7 @@ using System.Web.Http;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using Owin;
+using Thinktecture.IdentityModel.Owin;
 
 namespace dalsavik.RestApi
 {
@@ -24,6 +25,8 @@ namespace dalsavik.RestApi
                 defaults: new { id = RouteParameter.Optional, controller = new GTSatelliteController() });
 
             ConfigureJsonHandling(httpConfiguration.Formatters.JsonFormatter);
+
+            appBuilder.UseBasicAuthentication(new BasicAuthenticationOptions("SecureApi", GTMainRestApiStartup.Authenticate));
 
             appBuilder.UseWebApi(httpConfiguration);
         }

@@ -8,7 +8,7 @@ namespace dalsavik.RestApi
 
         public static bool HasBadCharacters(string name)
         {
-            return name.IndexOfAny(InvalidFilenameChars) >= 0;
+            return name == null || name.IndexOfAny(InvalidFilenameChars) >= 0;
         }
     }
 }

@@ -986,6 +986,7 @@ namespace dalsavik.RestApi
                     catch (Exception e)
                     {
                         Logger.Error(e);
+                        result.StatusCode = HttpStatusCode.InternalServerError;
                     }
 
 

@@ -25,40 +25,39 @@ namespace dalsavik.Sync
         {
             _thread = new Thread(() =>
                 {
-                    // The interval is in minutes and defaults to 10; a non-numeric value throws
-                    // inside the thread.
-                    var interval = GTMain.Globals.Config.ContainsKey("service.sync.interval")
-                        ? int.Parse(GTMain.Globals.Config["service.sync.interval"])
-                        : 10;
-                    JobKey = new Quartz.JobKey("Main", "Syncher");
-
-                    Job = Quartz.JobBuilder.Create<GTServiceSyncJob>()
-                        .WithIdentity(JobKey)
-                        .Build();
-
-                    Trigger = Quartz.TriggerBuilder
-                        .Create()
-                        .WithIdentity(new Quartz.TriggerKey("Main", "Syncher"))
-                        .WithSimpleSchedule(s =>
-                        {
-                            s.WithIntervalInMinutes(interval)
-                                .RepeatForever();
-                        })
-                        .StartNow()
-                        .Build();
-
-                    dalsavik.Quartz.GTQuartzScheduler.GetInstance().StartJobAsync(Job, Trigger, true)
-                        .ConfigureAwait(false);
-                    // Created only after scheduling, so Stop or Dispose called before this line
-                    // finds it null, which throws.
-                    _waitEvent = new ManualResetEvent(false);
                     try
                     {
+                        // The interval is in minutes and defaults to 10, also for a non-numeric value.
+                        var interval = int.TryParse(GTMain.Globals.Config["service.sync.interval"], out var minutes)
+                            ? minutes
+                            : 10;
+                        JobKey = new Quartz.JobKey("Main", "Syncher");
+
+                        Job = Quartz.JobBuilder.Create<GTServiceSyncJob>()
+                            .WithIdentity(JobKey)
+                            .Build();
+
+                        Trigger = Quartz.TriggerBuilder
+                            .Create()
+                            .WithIdentity(new Quartz.TriggerKey("Main", "Syncher"))
+                            .WithSimpleSchedule(s =>
+                            {
+                                s.WithIntervalInMinutes(interval)
+                                    .RepeatForever();
+                            })
+                            .StartNow()
+                            .Build();
+
+                        dalsavik.Quartz.GTQuartzScheduler.GetInstance().StartJobAsync(Job, Trigger, true)
+                            .ConfigureAwait(false);
+                        // Created only after scheduling, so Stop or Dispose called before this line
+                        // finds it null.
+                        _waitEvent = new ManualResetEvent(false);
                         _waitEvent.WaitOne();
                     }
                     catch (ThreadInterruptedException)
                     {
-                        // Stop interrupts the thread after setting the event.
+                        // Stop and Dispose interrupt the thread, wherever it blocks.
                     }
                 }
             );
@@ -73,7 +72,7 @@ namespace dalsavik.Sync
 
         protected virtual void Dispose(bool disposing)
         {
-            if (disposing) _waitEvent.Dispose();
+            if (disposing) _waitEvent?.Dispose();
 
             try
             {

@@ -191,7 +191,7 @@ namespace dalsavik.Sync
                 using (var client = new HttpClient())
                 {
                     var bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(_deletedEnvironments));
-                    var base64 = Convert.ToBase64String(bytes);
+                    var base64 = Uri.EscapeDataString(Convert.ToBase64String(bytes));
 
                     using (var response = await client.GetAsync(GTServiceConfig.BaseUrl + "/status/envdelete/?name="
                                + GTServiceConfig.ComputerName + "&payload=" + base64))

@@ -52,6 +52,7 @@ namespace dalsavik.Sync {
         }
 
         public void Reset() {
+            _text = "Prepare Synchronization <br>Found ";
             _filesToCopy = 0;
             _sizeToCopy = 0;
             SendStatus(string.Empty);
@@ -68,8 +69,7 @@ namespace dalsavik.Sync {
         }
 
         /// <summary>
-        /// From here on, every status line says "Remaining" instead of "Found". The switch is never
-        /// undone by Reset.
+        /// From here on, every status line says "Remaining" instead of "Found", until Reset.
         /// </summary>
         public void SendStartCopy() {
             _text = "Synchronizing <br>Remaining ";
@@ -109,7 +109,7 @@ namespace dalsavik.Sync {
                     var jsonString = Newtonsoft.Json.JsonConvert.SerializeObject(null);
                     // The JSON is base64-encoded so it can travel as a query parameter. An empty
                     // text sends the name only, which clears the status.
-                    string payload = Convert.ToBase64String(data, Base64FormattingOptions.InsertLineBreaks);
+                    string payload = Uri.EscapeDataString(Convert.ToBase64String(data));
                     string url = string.IsNullOrWhiteSpace(txt) ? cfg.BaseUrl + "/status/statusUpdate/?name=" + System.Environment.MachineName : cfg.BaseUrl + "/status/statusUpdate/?name=" + System.Environment.MachineName + "&payload=" + payload;
                     // Blocks on .Result, so the calling copy or scan thread waits for the server
                     // to answer.

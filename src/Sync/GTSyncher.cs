@@ -27,6 +27,8 @@ namespace dalsavik.Sync {
 
         private readonly bool _needsLicense;
 
+        private readonly bool _registered;
+
         private readonly IGTSyncWorker _syncWorker;
 
         private readonly ConcurrentDictionary<GTFileInfo, string> _toCopy;
@@ -48,6 +50,7 @@ namespace dalsavik.Sync {
         public GTSyncher(string sourceFolder, string environment, IGTSyncWorker worker, CountdownEvent waitHandle, Action<IGTSyncHandler> action = null, bool needsLicense = true, bool sync = false) {
             if (GTGlobals.Instance.EnvironmentAtSync.Contains(environment)) return;
             GTGlobals.Instance.EnvironmentAtSync.Add(environment);
+            _registered = true;
             _needsLicense = needsLicense;
             _syncWorker = worker;
             _name = Config.GTServiceConfig.ComputerName;
@@ -59,7 +62,8 @@ namespace dalsavik.Sync {
         }
 
         /// <summary>
-        /// This overload skips the in-progress check and always requires a license.
+        /// This overload skips the in-progress check and always requires a license; it leaves the
+        /// registration of another sync of the environment in place.
         /// </summary>
         public GTSyncher(string sourceFolder, string environment, IGTSyncWorker worker, CountdownEvent waitHandle, string computerName, Action<IGTSyncHandler> action = null) {
             _needsLicense = true;
@@ -242,7 +246,7 @@ namespace dalsavik.Sync {
                 Logger.Error("No valid license found on server {0}", GTMain.Globals.Config["service.lic.server"]);
                 Logger.Error("Synchronization disabled!");
                 info.SendStatusShutDownAsync().ConfigureAwait(false);
-                GTGlobals.Instance.EnvironmentAtSync.Remove(environment);
+                if (_registered) GTGlobals.Instance.EnvironmentAtSync.Remove(environment);
                 waitHandle.Signal();
                 return;
             }
@@ -283,9 +287,9 @@ namespace dalsavik.Sync {
                 Logger.Error(e);
             }
             finally {
-                // Always unregisters the environment and signals waitHandle, so a batch waiting on
-                // all environments is released even on error.
-                GTGlobals.Instance.EnvironmentAtSync.Remove(environment);
+                // Always unregisters the environment it registered and signals waitHandle, so a
+                // batch waiting on all environments is released even on error.
+                if (_registered) GTGlobals.Instance.EnvironmentAtSync.Remove(environment);
                 sw.Stop();
                 Logger.Info("Synchronization of {0} took : {1}", Path.GetFileName(environment), sw.Elapsed);
                 waitHandle.Signal();
@@ -398,10 +402,9 @@ namespace dalsavik.Sync {
                 sourceFiles.RemoveAll(x => x.FullName.EndsWith(currentFile));
                 Thread.Sleep(1);
                 try {
-                    // This returns from the whole method, not just the loop, so deleted files
-                    // after the structure zip are left in place.
+                    // The structure zip is kept; the other deleted files are still deleted.
                     if (currentFile.EndsWith("gardenor_filetree_structure.zip"))
-                        return;
+                        continue;
                     // Deleting these local helper files does not count as a depot change.
                     if (!currentFile.EndsWith("gardenor_update.log") && !currentFile.EndsWith("restart.bat") && !currentFile.EndsWith(Update.GTUpdateManager.UpdateExe))
                         _depotChanged = true;
@@ -427,10 +430,15 @@ namespace dalsavik.Sync {
                 sourceFiles.RemoveAll(x => x.FullName.StartsWith(currentPath));
                 _depotChanged = true;
                 try {
-                    Logger.Info("Deleting folders", currentPath);
+                    Logger.Info("Deleting folder {0}", currentPath);
                     _syncWorker.Destination.DeleteFolder(currentPath, true);
                 }
-                catch { }
+                catch (Exception e) {
+                    Logger.Error("Can not delete folder {0}", currentPath);
+                    Logger.Debug(e);
+                    _updateInfo.ErrorCount++;
+                    _updateInfo.Error = "Can not delete folder " + currentPath;
+                }
             }
         }
 

@@ -119,9 +119,8 @@ namespace lanvivik {
         }
 
         private bool ExcludedServiceFolders(string sub) {
-            // Any subfolder path containing "ui" or "results" is excluded here, since the
-            // comparison is a plain lowercase substring match.
-            return sub.ToLower().Contains("gardenor-service-latest") && (sub.ToLower().Contains("ui") || sub.ToLower().Contains("results"));
+            // Folders named Ui or results (any case) under the service folder are excluded.
+            return sub.ToLower().Contains("gardenor-service-latest") && (Path.GetFileName(sub).Equals("ui", StringComparison.OrdinalIgnoreCase) || Path.GetFileName(sub).Equals("results", StringComparison.OrdinalIgnoreCase));
         }
 
     }

@@ -303,8 +303,8 @@ namespace dalsavik.Sync.Handler
                     destinationFile = destinationFile.Replace(GTMain.ExeFileName, GTUpdateManager.UpdateExe);
                 }
 
-                File.SetCreationTime(destinationFile, key.LastAccessTime);
-                File.SetCreationTime(destinationFile, key.LastAccessTimeUtc);
+                File.SetLastAccessTime(destinationFile, key.LastAccessTime);
+                File.SetLastAccessTime(destinationFile, key.LastAccessTimeUtc);
                 File.SetLastWriteTime(destinationFile, key.LastWriteTime);
                 File.SetLastWriteTime(destinationFile, key.LastWriteTimeUtc);
             }

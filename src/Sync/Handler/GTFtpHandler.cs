@@ -31,7 +31,15 @@ namespace dalsavik.Sync.Handler
             var request = CreateRequest(folder);
             foreach (var file in DirectoryListing(folder))
             {
-                FileDelete(folder + file);
+                // A subfolder is no file: with recursive it is deleted with its content.
+                try
+                {
+                    FileDelete(Combine(folder, file));
+                }
+                catch (WebException) when (recursive)
+                {
+                    DeleteFolder(Combine(folder, file), true);
+                }
             }
 
             request.Method = WebRequestMethods.Ftp.RemoveDirectory;
@@ -199,15 +207,12 @@ namespace dalsavik.Sync.Handler
             request.KeepAlive = false;
             request.ServicePoint.ConnectionLimit = 1;
 
-            var buffer = new byte[reader.Length];
-            reader.Read(buffer, 0, buffer.Length);
-            reader.Close();
-
             using (var stream = request.GetRequestStream())
             {
-                stream.Write(buffer, 0, buffer.Length);
+                reader.CopyTo(stream);
                 stream.Flush();
             }
+            reader.Close();
 
             using (var response = (FtpWebResponse) request.GetResponse())
             {
