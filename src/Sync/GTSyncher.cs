@@ -183,10 +183,10 @@ namespace dalsavik.Sync {
         /// folders are not handled twice. Folders must exist before copies start.
         /// </summary>
         private void DoSync(string sourceFolder, string environment) {
-            var sourceRoot = string.Empty;
-            var filesInfo = new List<GTFileInfo>();
-            var relativeDestFiles = new List<string>();
-            var filesInfos = new List<GTFileInfo>();
+            var destRootDir = string.Empty;
+            var destFiles = new List<GTFileInfo>();
+            var destFolders = new List<string>();
+            var sourceFiles = new List<GTFileInfo>();
             var sourceFolders = new List<string>();
 
             // Removes the local structure zip so a fresh one is fetched from the source.
@@ -194,16 +194,16 @@ namespace dalsavik.Sync {
             Logger.Debug("Loading structure zip from server {0}", sourceFolder);
             var sourceMetaData = _syncWorker.Source.GetMetaData(sourceFolder, "gardenor_filetree_structure.zip", environment);
             var sourceRootDir = _syncWorker.Source.GetParent(sourceFolder);
-            GetAllFilesAndFolders(sourceMetaData, sourceRootDir, sourceRootDir, sourceFolders, filesInfos, _syncWorker.Source);
-            var relativeSourceFiles = MakeFilesRelative(filesInfos, sourceRootDir);
+            GetAllFilesAndFolders(sourceMetaData, sourceRootDir, sourceRootDir, sourceFolders, sourceFiles, _syncWorker.Source);
+            var relativeSourceFiles = MakeFilesRelative(sourceFiles, sourceRootDir);
             Logger.Debug("Information from {0} generated.", environment);
 
-            Logger.Debug("Generating local file structure {0}", sourceRoot);
+            Logger.Debug("Generating local file structure {0}", destRootDir);
             var localMetaData = new GTMetaData(environment);
-            sourceRoot = _syncWorker.Destination.GetParent(environment);
-            GetAllFilesAndFolders(localMetaData, sourceRoot, sourceRoot, relativeDestFiles, filesInfo, _syncWorker.Destination);
-            var relativeDestFolders = MakeFilesRelative(filesInfo, sourceRoot);
-            Logger.Debug("Information from {0} generated.", sourceRoot);
+            destRootDir = _syncWorker.Destination.GetParent(environment);
+            GetAllFilesAndFolders(localMetaData, destRootDir, destRootDir, destFolders, destFiles, _syncWorker.Destination);
+            var relativeDestFiles = MakeFilesRelative(destFiles, destRootDir);
+            Logger.Debug("Information from {0} generated.", destRootDir);
 
             // The local scan runs before this null check. Without metadata nothing is deleted or
             // copied, and only an error is recorded.
@@ -217,13 +217,13 @@ namespace dalsavik.Sync {
 
             CompareMd5Hashes(sourceMetaData);
 
-            SearchForDeletedFolders(filesInfos, sourceFolders, relativeDestFiles, sourceRoot, environment);
-            SearchForDeletedFiles(filesInfos, sourceRoot, relativeDestFolders, relativeSourceFiles, environment);
-            CreateNewFolders(sourceFolders, relativeDestFiles, sourceRoot, environment);
-            SearchFilesToCopy(filesInfos, sourceRootDir, sourceRoot, environment);
+            SearchForDeletedFolders(sourceFiles, sourceFolders, destFolders, destRootDir, environment);
+            SearchForDeletedFiles(sourceFiles, destRootDir, relativeDestFiles, relativeSourceFiles, environment);
+            CreateNewFolders(sourceFolders, destFolders, destRootDir, environment);
+            SearchFilesToCopy(sourceFiles, sourceRootDir, destRootDir, environment);
 
             CopyFiles();
-            if (!File.Exists(Path.Combine(sourceRoot, environment, "gardenor_filetree_structure.zip")))
+            if (!File.Exists(Path.Combine(destRootDir, environment, "gardenor_filetree_structure.zip")))
                 _syncWorker.Source.GetMetaData(sourceFolder, "gardenor_filetree_structure.zip", environment);
         }
 
@@ -314,12 +314,12 @@ namespace dalsavik.Sync {
             var currentFolderName = handler.Combine(source, metaData.Name);
             folders.Add(currentFolderName.Replace(root, string.Empty).Trim('/').Trim('\\'));
 
-            foreach (var childHash in metaData.Data) {
-                if (childHash.Type == GTPathType.File) {
-                    files.Add(new GTFileInfo(childHash, root, handler.Combine));
+            foreach (var child in metaData.Data) {
+                if (child.Type == GTPathType.File) {
+                    files.Add(new GTFileInfo(child, root, handler.Combine));
                 }
                 else {
-                    GetAllFilesAndFolders(childHash, currentFolderName, root, folders, files, handler);
+                    GetAllFilesAndFolders(child, currentFolderName, root, folders, files, handler);
                 }
             }
         }
@@ -394,7 +394,7 @@ namespace dalsavik.Sync {
         private void SearchForDeletedFiles(List<GTFileInfo> sourceFiles, string destRootDir, IEnumerable<string> relativeDestFiles, IEnumerable<string> relativeSourceFiles, string environment) {
             Logger.Info("Searching for deleted files in {0}", Path.Combine(destRootDir, environment));
             // Quadratic comparison on slash-normalized paths, so "\" and "/" forms match.
-            var relFiles = relativeDestFiles.Where(l2 => relativeSourceFiles.All(l1 => ToComparablePath(l1) != ToComparablePath(l2))).ToList();
+            var relFiles = relativeDestFiles.Where(destFile => relativeSourceFiles.All(sourceFile => ToComparablePath(sourceFile) != ToComparablePath(destFile))).ToList();
             if (relFiles.Any()) {
                 Logger.Info("Found {0} deleted files", relFiles.Count());
             }
@@ -420,7 +420,7 @@ namespace dalsavik.Sync {
 
         private void SearchForDeletedFolders(List<GTFileInfo> sourceFiles, IEnumerable<string> sourceFolders, IEnumerable<string> destFolders, string destRootDir, string environment) {
             Logger.Info("Searching for deleted folders in {0}", Path.Combine(destRootDir, environment));
-            var folders = destFolders.Where(l2 => sourceFolders.All(l1 => ToComparablePath(l1) != ToComparablePath(l2))).ToList();
+            var folders = destFolders.Where(destFolder => sourceFolders.All(sourceFolder => ToComparablePath(sourceFolder) != ToComparablePath(destFolder))).ToList();
             if (folders.Any()) {
                 Logger.Info("Found {0} deleted folders", folders.Count());
             }
