@@ -71,11 +71,7 @@ namespace lanvivik {
             } catch (Exception ex) { Logger.Error(" ERROR: Cannot create file {0} ", FullName); Logger.Error(ex); }
         }
 
-        /// <summary>
-        /// The third parameter is passed straight on to each child as the hash flag, so true means
-        /// checksums are computed, despite its name.
-        /// </summary>
-        public void CreateAsFolder(string path, string rootPath, bool noHash) {
+        public void CreateAsFolder(string path, string rootPath, bool hash) {
             try {
                 Data = new List<GTMetaData>();
                 DirectoryInfo directoryInfo = new DirectoryInfo(path);
@@ -103,11 +99,11 @@ namespace lanvivik {
                                                   .Where(c => !c.p.EndsWith("Ui", StringComparison.OrdinalIgnoreCase) || !c.p.ToLower().Contains("gardenor-service-latest"))
                                                   .Where(c => !c.p.EndsWith("results", StringComparison.OrdinalIgnoreCase) || !c.p.ToLower().Contains("gardenor-service-latest"))
                                                   .Select(c => c.@file))
-                    Data.Add(new GTMetaData(filePath, GTPathType.File, rootPath, noHash));
+                    Data.Add(new GTMetaData(filePath, GTPathType.File, rootPath, hash));
                 // Subfolders are walked recursively, so building the root object reads the whole
                 // tree at once.
                 foreach (var subPath in Directory.GetDirectories(path).Where(sub => !sub.EndsWith("serveronly") && !ExcludedServiceFolders(sub)))
-                    Data.Add(new GTMetaData(subPath, GTPathType.Folder, rootPath, noHash));
+                    Data.Add(new GTMetaData(subPath, GTPathType.Folder, rootPath, hash));
             } catch (Exception ex) { Logger.Error("ERROR: Cannot create folder {0} ", FullName); Logger.Error(ex); }
         }
 
