@@ -87,18 +87,18 @@ namespace lanvivik {
                 Size = 0;
                 // Files that the service itself writes (the listing, .syncLock, lock and ~tmp
                 // files, service logs) are left out so the listing does not record its own output.
-                foreach (var filePath in Directory.GetFiles(path).Where(@file => File.Exists(@file))
-                                                  .Where(@file => !@file.ToLower().Contains("gardenor_filetree_structure")
-                                                                  && !@file.ToLower().Contains(".syncLock".ToLower()))
-                                                  .Where(@file => !@file.Contains("gardenor-service.") || !@file.EndsWith("log", StringComparison.OrdinalIgnoreCase))
+                foreach (var filePath in Directory.GetFiles(path).Where(file => File.Exists(file))
+                                                  .Where(file => !file.ToLower().Contains("gardenor_filetree_structure")
+                                                                  && !file.ToLower().Contains(".syncLock".ToLower()))
+                                                  .Where(file => !file.Contains("gardenor-service.") || !file.EndsWith("log", StringComparison.OrdinalIgnoreCase))
                                                   .Where(file => !file.EndsWith("gt_user_x86e_win64.dll", StringComparison.OrdinalIgnoreCase))
                                                   .Where(file => !file.EndsWith("Thumbs.db", StringComparison.OrdinalIgnoreCase))
                                                   .Where(file => !file.EndsWith(".lock", StringComparison.OrdinalIgnoreCase))
                                                   .Where(file => !file.EndsWith("~tmp", StringComparison.OrdinalIgnoreCase))
-                                                  .Select(@file => new {@file, p = Path.GetDirectoryName(@file)?.TrimEnd('\\') ?? string.Empty})
-                                                  .Where(c => !c.p.EndsWith("Ui", StringComparison.OrdinalIgnoreCase) || !c.p.ToLower().Contains("gardenor-service-latest"))
-                                                  .Where(c => !c.p.EndsWith("results", StringComparison.OrdinalIgnoreCase) || !c.p.ToLower().Contains("gardenor-service-latest"))
-                                                  .Select(c => c.@file))
+                                                  .Select(file => new {file, folder = Path.GetDirectoryName(file)?.TrimEnd('\\') ?? string.Empty})
+                                                  .Where(entry => !entry.folder.EndsWith("Ui", StringComparison.OrdinalIgnoreCase) || !entry.folder.ToLower().Contains("gardenor-service-latest"))
+                                                  .Where(entry => !entry.folder.EndsWith("results", StringComparison.OrdinalIgnoreCase) || !entry.folder.ToLower().Contains("gardenor-service-latest"))
+                                                  .Select(entry => entry.file))
                     Data.Add(new GTMetaData(filePath, GTPathType.File, rootPath, hash));
                 // Subfolders are walked recursively, so building the root object reads the whole
                 // tree at once.
@@ -110,7 +110,7 @@ namespace lanvivik {
         private static string CalculateMd5(string file) {
             using (MD5 md5 = MD5.Create()) {
                 // The hex digest has no dashes and is in lower case, for example "d41d8cd9...".
-                using (FileStream stream = File.OpenRead(@file)) { return BitConverter.ToString(md5.ComputeHash(stream)).Replace("-", "").ToLowerInvariant(); }
+                using (FileStream stream = File.OpenRead(file)) { return BitConverter.ToString(md5.ComputeHash(stream)).Replace("-", "").ToLowerInvariant(); }
             }
         }
 
