@@ -381,8 +381,8 @@ namespace dalsavik.RestApi
             try
             {
                 HttpResponseMessage result = new HttpResponseMessage(HttpStatusCode.OK);
-                string cssContent = File.ReadAllText(Path.Combine("Ui", "bootstrap.js"));
-                result.Content = new StringContent(cssContent, Encoding.UTF8, "text/javascript");
+                string jsContent = File.ReadAllText(Path.Combine("Ui", "bootstrap.js"));
+                result.Content = new StringContent(jsContent, Encoding.UTF8, "text/javascript");
 
                 return result;
             }
@@ -767,7 +767,7 @@ namespace dalsavik.RestApi
         /// </summary>
         /// <param name="rootFolderNames">the names of the other root folders</param>
         /// <returns>returns a string containing the navigation bar content in html</returns>
-        private static string BuiltNavbarString(IEnumerable<string> rootFolderNames)
+        private static string BuildNavbarString(IEnumerable<string> rootFolderNames)
         {
             bool navOpen = false;
             StringBuilder sb = new StringBuilder();
@@ -873,7 +873,7 @@ namespace dalsavik.RestApi
             c.Put("AllBtns", "1");
             c.Put("NetSharePath", netSharePath);
             c.Put("NetShareName", netShareName);
-            c.Put("SecondNavbar", BuiltNavbarString(detail.RootFolderNames));
+            c.Put("SecondNavbar", BuildNavbarString(detail.RootFolderNames));
             c.Put("envDetail", detail);
             c.Put("Name", Environment.MachineName);
             c.Put("DataInfo", BuildDataString(detail.DataSubFolderInfo));
@@ -1043,7 +1043,7 @@ namespace dalsavik.RestApi
             c.Put("AllBtns", "1");
             c.Put("NetSharePath", netSharePath);
             c.Put("NetShareName", netShareName);
-            c.Put("SecondNavbar", BuiltNavbarString(detail.RootFolderNames));
+            c.Put("SecondNavbar", BuildNavbarString(detail.RootFolderNames));
             c.Put("envDetail", detail);
             c.Put("Name", service);
             c.Put("DataInfo", BuildDataString(detail.DataSubFolderInfo));
