@@ -27,7 +27,7 @@ namespace dalsavik.Sync.Handler {
         public abstract void DeleteFolder(string folder, bool recursive = false);
         public abstract IEnumerable<string> GetEnvironmentNames(string source, string destination);
 
-        public abstract string GenerateSourceFolderPath(string source, string sf);
+        public abstract string GenerateSourceFolderPath(string source, string environment);
 
         public abstract Stream GetFileReader(string file);
 

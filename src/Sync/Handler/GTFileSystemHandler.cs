@@ -103,23 +103,23 @@ namespace dalsavik.Sync.Handler
             return File.Exists(syncLockSource);
         }
 
-        public override string GenerateSourceFolderPath(string source, string sf)
+        public override string GenerateSourceFolderPath(string source, string environment)
         {
-            return Path.Combine(source, sf);
+            return Path.Combine(source, environment);
         }
 
         public override Dictionary<string, GTEnvAppsFolderInfo> GetAppsContent(string path)
         {
             var ret = new Dictionary<string, GTEnvAppsFolderInfo>();
-            var single = Path.Combine(path, "apps");
-            if (!Directory.Exists(single))
+            var appsFolder = Path.Combine(path, "apps");
+            if (!Directory.Exists(appsFolder))
             {
                 return ret;
             }
 
-            foreach (var sApp in Directory.GetDirectories(single))
+            foreach (var app in Directory.GetDirectories(appsFolder))
             {
-                ret.Add(new DirectoryInfo(sApp.Trim(new[] {'\\'})).Name, new GTEnvAppsFolderInfo(sApp));
+                ret.Add(new DirectoryInfo(app.Trim(new[] {'\\'})).Name, new GTEnvAppsFolderInfo(app));
             }
 
             return ret;
@@ -127,28 +127,28 @@ namespace dalsavik.Sync.Handler
 
         public override GTEnvSubFolderConfiguration GetConfigInfos(string path)
         {
-            string single = Path.Combine(path, "configuration");
-            if (!Directory.Exists(single))
+            string configFolder = Path.Combine(path, "configuration");
+            if (!Directory.Exists(configFolder))
             {
                 return new GTEnvSubFolderConfiguration();
             }
 
-            return new GTEnvSubFolderConfiguration(single);
+            return new GTEnvSubFolderConfiguration(configFolder);
         }
 
         public override Dictionary<string, GTFolderBasics> GetDataFolderInfo(string path)
         {
             var ret = new Dictionary<string, GTFolderBasics>();
 
-            var single = Path.Combine(path, "data");
-            if (!Directory.Exists(single))
+            var dataFolder = Path.Combine(path, "data");
+            if (!Directory.Exists(dataFolder))
             {
                 return ret;
             }
 
-            foreach (var sApp in Directory.GetDirectories(single))
+            foreach (var folder in Directory.GetDirectories(dataFolder))
             {
-                ret.Add(new DirectoryInfo(sApp.Trim(new[] {'\\'})).Name, new GTFolderBasics(new DirectoryInfo(sApp)));
+                ret.Add(new DirectoryInfo(folder.Trim(new[] {'\\'})).Name, new GTFolderBasics(new DirectoryInfo(folder)));
             }
 
             return ret;

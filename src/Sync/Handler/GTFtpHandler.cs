@@ -91,9 +91,9 @@ namespace dalsavik.Sync.Handler
             }
         }
 
-        public override string GenerateSourceFolderPath(string source, string sf)
+        public override string GenerateSourceFolderPath(string source, string environment)
         {
-            return Combine(source, sf);
+            return Combine(source, environment);
         }
 
         public override Dictionary<string, GTEnvAppsFolderInfo> GetAppsContent(string path)

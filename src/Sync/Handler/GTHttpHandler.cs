@@ -79,9 +79,9 @@ namespace dalsavik.Sync.Handler
             }
         }
 
-        public override string GenerateSourceFolderPath(string source, string sf)
+        public override string GenerateSourceFolderPath(string source, string environment)
         {
-            return Combine(source, sf);
+            return Combine(source, environment);
         }
 
         public override Dictionary<string, GTEnvAppsFolderInfo> GetAppsContent(string path)
@@ -101,9 +101,9 @@ namespace dalsavik.Sync.Handler
 
         public override IEnumerable<string> GetEnvironmentNames(string source, string destination)
         {
-            var sourceFolder = Combine(source, "gardenor_caddepot_structure.zip");
+            var sourceFile = Combine(source, "gardenor_caddepot_structure.zip");
             
-            CopyFromWeb(sourceFolder, Path.Combine(destination, "gardenor_caddepot_structure.zip"));
+            CopyFromWeb(sourceFile, Path.Combine(destination, "gardenor_caddepot_structure.zip"));
             return DepotStructureUnzipper(Path.Combine(destination, "gardenor_caddepot_structure.zip"));
         }
 

@@ -21,7 +21,7 @@ namespace dalsavik.Sync.Worker
 
         IEnumerable<string> GetEnvironmentNames(string source, string destination);
 
-        string GenerateSourceFolderPath(string source, string sf);
+        string GenerateSourceFolderPath(string source, string environment);
 
         Stream GetFileReader(string file);
 
