@@ -51,15 +51,15 @@ public class GTEnvironmentDetailInformation
     /// Every value comes from the worker's source. Whether the results can be null depends on that
     /// source, since this constructor does not replace nulls.
     /// </summary>
-    public GTEnvironmentDetailInformation(string envPath, IGTSyncWorker handler)
+    public GTEnvironmentDetailInformation(string envPath, IGTSyncWorker worker)
     {
-        RootFolderNames = handler.Source.GetFolderNames(envPath);
-        UserDataFolderCount = handler.Source.GetUserDataCount(envPath);
-        UserDataUsers = handler.Source.GetUserDataNames(envPath);
-        GtsVersion = handler.Source.GetStarterVersion(envPath);
-        DataSubFolderInfo = handler.Source.GetDataFolderInfo(envPath);
-        Configurations = handler.Source.GetConfigInfos(envPath);
-        AppsContent = handler.Source.GetAppsContent(envPath);
+        RootFolderNames = worker.Source.GetFolderNames(envPath);
+        UserDataFolderCount = worker.Source.GetUserDataCount(envPath);
+        UserDataUsers = worker.Source.GetUserDataNames(envPath);
+        GtsVersion = worker.Source.GetStarterVersion(envPath);
+        DataSubFolderInfo = worker.Source.GetDataFolderInfo(envPath);
+        Configurations = worker.Source.GetConfigInfos(envPath);
+        AppsContent = worker.Source.GetAppsContent(envPath);
     }
 
     /// <summary>
