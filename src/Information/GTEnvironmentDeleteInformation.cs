@@ -32,7 +32,6 @@ public class GTEnvironmentDeleteInformation
         {
             using var client = new HttpClient();
             var payloadJson = JsonConvert.SerializeObject(DeletedEnvironments);
-            var none = JsonConvert.SerializeObject(null);
             // The JSON is sent Base64-encoded in the query string, URL-escaped for its '+', '/'
             // and '='.
             string payload = Uri.EscapeDataString(System.Convert.ToBase64String(Encoding.UTF8.GetBytes(payloadJson)));
@@ -43,7 +42,7 @@ public class GTEnvironmentDeleteInformation
                       "&payload=" + payload;
             using var response = await client.GetAsync(url);
             //HTTP response is currently not evaluated
-            var serverResponse = await response.Content.ReadAsStringAsync();
+            await response.Content.ReadAsStringAsync();
         }
         catch (Exception e)
         {

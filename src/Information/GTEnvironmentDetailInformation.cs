@@ -74,13 +74,12 @@ public class GTEnvironmentDetailInformation
             // All public properties are serialized, including the nested apps, layers and
             // data-folder maps.
             var payloadJson = JsonConvert.SerializeObject(this);
-            var none = JsonConvert.SerializeObject(null);
             string payload = Uri.EscapeDataString(System.Convert.ToBase64String(Encoding.UTF8.GetBytes(payloadJson)));
 
             var url = GTServiceConfig.BaseUrl + "/status/syncdetail/?name=" + GTServiceConfig.ComputerName +
                       "&payload=" + payload;
             using var response = await client.GetAsync(url);
-            var serverResponse = await response.Content.ReadAsStringAsync();
+            await response.Content.ReadAsStringAsync();
         }
         catch (Exception e)
         {

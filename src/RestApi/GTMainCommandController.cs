@@ -33,7 +33,7 @@ namespace dalsavik.RestApi
                     client.DefaultRequestHeaders.Authorization = Request.Headers.Authorization;
                     using (var response = client.GetAsync(uri).Result)
                     {
-                        var result = response.Content.ReadAsStringAsync().Result;
+                        response.Content.ReadAsStringAsync().Wait();
                     }
                 }
                 return new HttpResponseMessage(HttpStatusCode.OK);
@@ -55,7 +55,7 @@ namespace dalsavik.RestApi
                 var rgx = new Regex("^[a-zA-Z0-9]+$");
                 if (!rgx.IsMatch(serviceName))
                 {
-                    return new HttpResponseMessage(HttpStatusCode.BadRequest);;
+                    return new HttpResponseMessage(HttpStatusCode.BadRequest);
                 }
 
                 var param = " \\\\" + serviceName + " start " + "\"GENIUS TOOLS " + "Starter Service\"";
@@ -91,7 +91,7 @@ namespace dalsavik.RestApi
                     client.DefaultRequestHeaders.Authorization = Request.Headers.Authorization;
                     using (var response = client.GetAsync(uri).Result)
                     {
-                        var result = response.Content.ReadAsStringAsync().Result;
+                        response.Content.ReadAsStringAsync().Wait();
                     }
                 }
                 return new HttpResponseMessage(HttpStatusCode.OK);
@@ -115,7 +115,7 @@ namespace dalsavik.RestApi
                     client.DefaultRequestHeaders.Authorization = Request.Headers.Authorization;
                     using (var response = client.GetAsync(uri).Result)
                     {
-                        var result = response.Content.ReadAsStringAsync().Result;
+                        response.Content.ReadAsStringAsync().Wait();
                     }
                 }
                 return new HttpResponseMessage(HttpStatusCode.OK);
@@ -132,10 +132,10 @@ namespace dalsavik.RestApi
         {
             try
             {
-                var sName = Encoding.Default.GetString(Convert.FromBase64String(url));
+                var shareName = Encoding.Default.GetString(Convert.FromBase64String(url));
 
                 var scheduler = Quartz.GTQuartzScheduler.GetInstance();
-                scheduler.TriggerSatGroup(sName);
+                scheduler.TriggerSatGroup(shareName);
 
                 return new HttpResponseMessage(HttpStatusCode.OK);
             }

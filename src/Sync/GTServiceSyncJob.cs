@@ -220,7 +220,7 @@ namespace dalsavik.Sync
         {
             foreach (var e in environmentNames)
             {
-                var destinationPath = $@"{Path.Combine(destinationFolder, e)}";
+                var destinationPath = Path.Combine(destinationFolder, e);
                 try
                 {
                     Directory.CreateDirectory(destinationPath);

@@ -106,7 +106,6 @@ namespace dalsavik.Sync {
                 var satInfo = new GTSatelliteInformation { Status = txt };
                 using (var client = new HttpClient()) {
                     byte[] data = Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(satInfo));
-                    var jsonString = Newtonsoft.Json.JsonConvert.SerializeObject(null);
                     // The JSON is base64-encoded so it can travel as a query parameter. An empty
                     // text sends the name only, which clears the status.
                     string payload = Uri.EscapeDataString(Convert.ToBase64String(data));

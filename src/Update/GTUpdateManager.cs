@@ -20,7 +20,7 @@ namespace dalsavik.Update
         /// </summary>
         public static void RestartThread()
         {
-            var dummy = Process.Start(new ProcessStartInfo("GTSUpdater.exe")
+            Process.Start(new ProcessStartInfo("GTSUpdater.exe")
             {
                 CreateNoWindow = true,
                 UseShellExecute = false,
@@ -53,11 +53,8 @@ namespace dalsavik.Update
 
             var doneSignal = new System.Threading.CountdownEvent(1);
 
-            Action<IGTSyncHandler> sW =
-                UpdateService;
-
             new GTSyncher(GTMain.Globals.Config["service.update.source"], AppDomain.CurrentDomain.BaseDirectory, worker,
-                doneSignal, sW, false, true);
+                doneSignal, UpdateService, false, true);
         }
 
         private static void UpdateService(IGTSyncHandler handler)

@@ -95,15 +95,9 @@ namespace dalsavik.Sync.Handler {
         /// Reads only the first archive entry, as a JSON string list. An empty archive throws.
         /// </summary>
         protected static IEnumerable<string> DepotStructureUnzipper(string source) {
-            var fileEntries = new List<string>();
             using (var archive = ZipFile.Open(source, ZipArchiveMode.Read))
-            {
-                var zip = archive.Entries;
-                var x = zip.First();
-                using (var sr = new StreamReader(x.Open()))
-                    fileEntries = JsonConvert.DeserializeObject<List<string>>(sr.ReadToEnd());
-            }
-            return fileEntries;
+            using (var sr = new StreamReader(archive.Entries.First().Open()))
+                return JsonConvert.DeserializeObject<List<string>>(sr.ReadToEnd());
         }
 
         /// <summary>
@@ -113,10 +107,8 @@ namespace dalsavik.Sync.Handler {
         protected static GTMetaData ReadFileListZip(string zipFile) {
             try {
                 using (var archive = ZipFile.Open(zipFile, ZipArchiveMode.Read)) {
-                    var zip = archive.Entries;
-                    var x = zip.First();
                     string metaData;
-                    using (var sr = new StreamReader(x.Open())) {
+                    using (var sr = new StreamReader(archive.Entries.First().Open())) {
                         metaData = sr.ReadToEnd();
                     }
                     return JsonConvert.DeserializeObject<GTMetaData>(metaData);
