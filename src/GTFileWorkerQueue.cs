@@ -80,8 +80,7 @@ namespace dalsavik {
                 if (SatQueue != null && SatQueue.Count > 0) foreach (var queue in SatQueue.Values) queue.Enqueue(fileEvent);
             } catch (Exception x) { Logger.Error("Problems with share queue for {0}", fileEvent.FullPath); Logger.Error(x); }
 
-            // This wakes the worker if it is waiting. A timeout of 0 means the first try does not
-            // sleep.
+            // This wakes the worker if it is waiting. The first attempt does not sleep.
             ReleaseThreadLock(0);
         }
 
@@ -266,16 +265,16 @@ namespace dalsavik {
             Logger.Debug("IsValid(ParseObjectEnde):" + _isValid.ToString());
         }
 
-        private void ReleaseThreadLock(int timeout) {
+        private void ReleaseThreadLock(int attempt) {
             // Retries stop after 6000 attempts of 10 ms each, about a minute, while the event is
             // being replaced.
-            if (timeout >= 6000) return;
+            if (attempt >= 6000) return;
             try {
-                if (timeout > 0) Thread.Sleep(10); //wait until signalEvent.CLosed()
+                if (attempt > 0) Thread.Sleep(10); //wait until signalEvent.CLosed()
                 // The retry catches the case where the worker has disposed the event and not yet
                 // created a new one.
                 if (!_signalEvent.WaitOne(0)) _signalEvent.Set();
-            } catch { this.ReleaseThreadLock(timeout + 1); }
+            } catch { this.ReleaseThreadLock(attempt + 1); }
         }
 
         private async Task StartSatelliteSharesAsync(string rootDir) {
