@@ -31,7 +31,7 @@ namespace dalsavik.Sync
                         var interval = int.TryParse(GTMain.Globals.Config["service.sync.interval"], out var minutes)
                             ? minutes
                             : 10;
-                        JobKey = new Quartz.JobKey("Main", "Syncher");
+                        JobKey = new Quartz.JobKey("Main", dalsavik.Quartz.GTQuartzScheduler.JobGroup);
 
                         Job = Quartz.JobBuilder.Create<GTServiceSyncJob>()
                             .WithIdentity(JobKey)
@@ -39,7 +39,7 @@ namespace dalsavik.Sync
 
                         Trigger = Quartz.TriggerBuilder
                             .Create()
-                            .WithIdentity(new Quartz.TriggerKey("Main", "Syncher"))
+                            .WithIdentity(new Quartz.TriggerKey("Main", dalsavik.Quartz.GTQuartzScheduler.JobGroup))
                             .WithSimpleSchedule(s =>
                             {
                                 s.WithIntervalInMinutes(interval)
