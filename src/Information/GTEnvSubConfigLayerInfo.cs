@@ -63,24 +63,24 @@ public class GTEnvSubConfigLayerInfo
         }
     }
 
-    private void AddFile(string ft)
+    private void AddFile(string extension)
     {
         // Keys are stored without the leading dot, so ".bat" is counted under "bat".
-        string temp = ft.TrimStart('.');
+        string fileType = extension.TrimStart('.');
         try
         {
-            if (LayerFileCounts.ContainsKey(temp))
+            if (LayerFileCounts.ContainsKey(fileType))
             {
-                LayerFileCounts[temp]++;
+                LayerFileCounts[fileType]++;
             }
             else
             {
-                LayerFileCounts.Add(temp, 1);
+                LayerFileCounts.Add(fileType, 1);
             }
         }
         catch(Exception e)
         {
-            Logger.Error("\r\nError: \r\nFileType: {0}", temp);
+            Logger.Error("\r\nError: \r\nFileType: {0}", fileType);
             Logger.Error(e);
         }
     }
