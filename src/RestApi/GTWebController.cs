@@ -646,9 +646,9 @@ namespace dalsavik.RestApi
 
                 if (layerContents.ContainsKey("standard"))
                 {
-                    foreach (string stdItem in layerContents["standard"])
+                    foreach (string layerItem in layerContents["standard"])
                     {
-                        sb.AppendLine(stdItem);
+                        sb.AppendLine(layerItem);
                     }
 
                     sb.AppendLine("</div>" +
@@ -658,9 +658,9 @@ namespace dalsavik.RestApi
 
                 if (layerContents.ContainsKey("units"))
                 {
-                    foreach (string stdItem in layerContents["units"])
+                    foreach (string layerItem in layerContents["units"])
                     {
-                        sb.AppendLine(stdItem);
+                        sb.AppendLine(layerItem);
                     }
 
                     sb.AppendLine("</div>" +
@@ -670,9 +670,9 @@ namespace dalsavik.RestApi
 
                 if (layerContents.ContainsKey("projects"))
                 {
-                    foreach (string stdItem in layerContents["projects"])
+                    foreach (string layerItem in layerContents["projects"])
                     {
-                        sb.AppendLine(stdItem);
+                        sb.AppendLine(layerItem);
                     }
 
                     sb.AppendLine("</div>" +
@@ -682,9 +682,9 @@ namespace dalsavik.RestApi
 
                 if (layerContents.ContainsKey("users"))
                 {
-                    foreach (string stdItem in layerContents["users"])
+                    foreach (string layerItem in layerContents["users"])
                     {
-                        sb.AppendLine(stdItem);
+                        sb.AppendLine(layerItem);
                     }
 
                     sb.AppendLine("</div>" +

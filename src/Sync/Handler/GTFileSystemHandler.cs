@@ -221,13 +221,13 @@ namespace dalsavik.Sync.Handler
 
         public override string GetStarterVersion(string path)
         {
-            string ret = Path.Combine(path, "software", "GARDENOR.exe");
-            if (!File.Exists(ret))
+            string starterExe = Path.Combine(path, "software", "GARDENOR.exe");
+            if (!File.Exists(starterExe))
             {
                 return "N/A";
             }
 
-            return FileVersionInfo.GetVersionInfo(ret).FileVersion;
+            return FileVersionInfo.GetVersionInfo(starterExe).FileVersion;
         }
 
         public override Dictionary<string, GTSyncInformation> GetSyncEnvInfo(GTSatelliteShare share)
