@@ -64,8 +64,10 @@ namespace dalsavik {
             return false;
         }
 
+        private bool IsExcluded(FileSystemEventArgs e) { return _isService ? ExcludedService(e) : Excluded(e); }
+
         private void OnChanged(object sender, FileSystemEventArgs e) {
-            if (_isService ? ExcludedService(e) : Excluded(e)) return;
+            if (IsExcluded(e)) return;
 
             // A change on a folder itself only reports a change in its contents. The children's
             // own events carry the actual change.
@@ -75,10 +77,10 @@ namespace dalsavik {
         }
 
         private void OnRenamed(object sender, RenamedEventArgs e) {
-            if (_isService ? ExcludedService(e) : Excluded(e)) {
+            if (IsExcluded(e)) {
                 // Renamed to an excluded name: the old entry goes as if deleted.
                 var old = new FileSystemEventArgs(WatcherChangeTypes.Deleted, _fileSystemWatcher.Path, e.OldName);
-                if (!(_isService ? ExcludedService(old) : Excluded(old))) _workerQueue.Enqueue(new GTFileEvent(old));
+                if (!IsExcluded(old)) _workerQueue.Enqueue(new GTFileEvent(old));
                 return;
             }
 
