@@ -53,7 +53,7 @@ namespace gts_service.Tests
                 Assert.StartsWith("netsh advfirewall firewall delete rule name=", lines[0]);
                 if (added) Assert.Contains("advfirewall firewall add rule", lines[1]);
                 if (added) Assert.Contains($"localport={port} ", lines[1]);
-                else Assert.Contains("The REST port is not a number", service.Log);
+                else service.WaitForLog("The REST port is not a number");
             }
         }
     }

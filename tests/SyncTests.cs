@@ -139,7 +139,10 @@ namespace gts_service.Tests
 
             Assert.Equal(new[] { "envA", "gardenor-service-latest" }, Directory.GetDirectories(node.Caddepot).Select(Path.GetFileName).OrderBy(x => x));
             Assert.Contains(TestNode.Logs, l => l.Contains("No valid license found"));
-            Assert.Equal(new[] { "/x/caddepot/envA" }, JsonConvert.DeserializeObject<GTSatelliteInformation>(File.ReadAllText(results)).EnvInfo.Keys);
+            // A late report may be rewriting the file: it is read once it is whole.
+            GTSatelliteInformation info = null;
+            TestNode.WaitFor(() => (info = JsonConvert.DeserializeObject<GTSatelliteInformation>(File.ReadAllText(results))) != null);
+            Assert.Equal(new[] { "/x/caddepot/envA" }, info.EnvInfo.Keys);
         }
 
         [Fact]
